@@ -29,16 +29,19 @@ internal static class Mapper
         where TTarget : class
     {
         var key = GetMapKey<TSource, TTarget>();
-        // A pair is never rebuilt, so registering the same pair twice throws instead of replacing
-        // the first map.
-        if (MappingCache.ContainsKey(key)) throw new Exception($"A mapping between {typeof(TSource).FullName} and {typeof(TTarget).FullName} already exists");
+        lock (MappingCache)
+        {
+            // A pair is never rebuilt, so registering the same pair twice throws instead of replacing
+            // the first map.
+            if (MappingCache.ContainsKey(key)) throw new Exception($"A mapping between {typeof(TSource).FullName} and {typeof(TTarget).FullName} already exists");
 
-        var map = GetMatchingProperties<TSource, TTarget>().ToArray();
-        MappingCache.Add(key, map);
+            var map = GetMatchingProperties<TSource, TTarget>().ToArray();
+            MappingCache.Add(key, map);
 
-        if (EnableDebugging) Debug.WriteLine($"Reflector : Mapped {typeof(TSource).FullName} over {typeof(TTarget).FullName} properties");
+            if (EnableDebugging) Debug.WriteLine($"Reflector : Mapped {typeof(TSource).FullName} over {typeof(TTarget).FullName} properties");
 
-        return map;
+            return map;
+        }
     }
 
     public static IEnumerable<PropertyMap> GetMapping<TSource, TTarget>()
@@ -46,18 +49,23 @@ internal static class Mapper
         where TTarget : class
     {
         var key = GetMapKey<TSource, TTarget>();
-        // After a pair's first use, every later Over call returns from here and skips reflection.
-        if (MappingCache.ContainsKey(key)) return MappingCache[key];
-
-        if (EnableDebugging)
+        // The check and the build share one lock, so threads meeting a new pair at once build it
+        // once and the later ones read the stored map.
+        lock (MappingCache)
         {
-            Debug.WriteLine("Reflector : To speed up reflection process you can set up the mapping between on Server startup using " +
-                            $"Reflector.CacheMapping<{typeof(TSource).FullName}, {typeof(TTarget).FullName}>()");
-        }
+            // After a pair's first use, every later Over call returns from here and skips reflection.
+            if (MappingCache.ContainsKey(key)) return MappingCache[key];
 
-        // An unregistered pair is built and stored here on first use, so the startup hint above
-        // prints only once per pair.
-        return CacheMapping<TSource, TTarget>();
+            if (EnableDebugging)
+            {
+                Debug.WriteLine("Reflector : To speed up reflection process you can set up the mapping between on Server startup using " +
+                                $"Reflector.CacheMapping<{typeof(TSource).FullName}, {typeof(TTarget).FullName}>()");
+            }
+
+            // An unregistered pair is built and stored here on first use, so the startup hint above
+            // prints only once per pair.
+            return CacheMapping<TSource, TTarget>();
+        }
     }
 
     #endregion

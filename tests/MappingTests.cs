@@ -22,7 +22,7 @@ public class MappingTests
     private class OverTarget { public int Id { get; set; } public string? Note { get; set; } }
 
     [Fact]
-    public void Over_copies_onto_the_given_target_and_keeps_unpaired_values()
+    public async Task Over_copies_onto_the_given_target_and_keeps_unpaired_values()
     {
         var existing = new OverTarget { Id = 1, Note = "kept" };
 
@@ -31,6 +31,28 @@ public class MappingTests
         Assert.Same(existing, result);
         Assert.Equal(2, result.Id);
         Assert.Equal("kept", result.Note);
+        await OverFromThreadsAtOnce<OverSource>(rounds: 20);
+    }
+
+    private class RaceSource<T> { public int Id { get; set; } }
+    private class RaceTarget<T> { public int Id { get; set; } }
+
+    // Each round's threads meet a pair that is not cached yet, and must share its one map.
+    private static async Task OverFromThreadsAtOnce<T>(int rounds)
+    {
+        using var ready = new CountdownEvent(Math.Max(2, System.Environment.ProcessorCount));
+        var go = false;
+        var copies = Enumerable.Range(1, ready.InitialCount).Select(id => Task.Factory.StartNew(() =>
+        {
+            ready.Signal();
+            while (!Volatile.Read(ref go)) Thread.SpinWait(1);
+            return Reflector.Map(new RaceSource<T> { Id = id }).Over(new RaceTarget<T>()).Id;
+        }, TaskCreationOptions.LongRunning)).ToArray();
+        ready.Wait();
+        Volatile.Write(ref go, true);
+
+        Assert.Equal(Enumerable.Range(1, copies.Length), await Task.WhenAll(copies));
+        if (rounds > 1) await OverFromThreadsAtOnce<RaceSource<T>>(rounds - 1);
     }
 
     private class RuleSource

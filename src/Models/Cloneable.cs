@@ -24,6 +24,9 @@ public readonly struct Cloneable<TSource> where TSource : class
 
     public TTarget Over<TTarget>(TTarget target) where TTarget : class
     {
+        // With a null source there is nothing to read, so the target is returned unchanged.
+        if (_source is null) return target;
+
         var map = Mapper.GetMapping<TSource, TTarget>();
 
         foreach (var compatiblePropertyMap in map)
