@@ -117,19 +117,19 @@ internal static class Mapper
         // Names the enum pass already claimed are filtered out, so no property is mapped twice. An
         // enum property whose target was missing or read-only was not claimed, so it reaches this
         // loop and is reported.
-        foreach (var osp in rawSourceProperties)
+        foreach (var sourceProperty in rawSourceProperties)
         {
             var targetProperty = targetProperties
-                .FirstOrDefault(tp => tp.Name == osp.Name);
+                .FirstOrDefault(tp => tp.Name == sourceProperty.Name);
 
             if (targetProperty is null)
             {
                 if (EnableDebugging)
                 {
-                    Debug.WriteLine($"Reflector : [{typeof(TSource).FullName}] Target Property named {osp.Name} doesn't exists");
+                    Debug.WriteLine($"Reflector : [{typeof(TSource).FullName}] Target Property named {sourceProperty.Name} doesn't exists");
                     // Recording the name keeps it out of the closing summary, so each property is
                     // reported once.
-                    warnedProps.Add(osp.Name);
+                    warnedProps.Add(sourceProperty.Name);
                 }
 
                 continue;
@@ -140,41 +140,41 @@ internal static class Mapper
                 if (EnableDebugging)
                 {
                     Debug.WriteLine("Reflector : " +
-                                    $"[{typeof(TSource).FullName}] Target Property named {osp.Name} exists, but is not writable");
-                    warnedProps.Add(osp.Name);
+                                    $"[{typeof(TSource).FullName}] Target Property named {sourceProperty.Name} exists, but is not writable");
+                    warnedProps.Add(sourceProperty.Name);
                 }
 
                 continue;
             }
 
             // Get real type
-            var tTargetProp = targetProperty.PropertyType.IsGenericType &&
-                              targetProperty.PropertyType.GetGenericTypeDefinition() == typeof(Nullable<>)
+            var targetType = targetProperty.PropertyType.IsGenericType &&
+                             targetProperty.PropertyType.GetGenericTypeDefinition() == typeof(Nullable<>)
                 ? targetProperty.PropertyType.GetGenericArguments()[0]
                 : targetProperty.PropertyType;
             // Both sides are unwrapped the same way: an int? source and an int target pair up, but
             // int and long do not.
-            var tSourceProp = osp.PropertyType.IsGenericType &&
-                              osp.PropertyType.GetGenericTypeDefinition() == typeof(Nullable<>)
-                ? osp.PropertyType.GetGenericArguments()[0]
-                : osp.PropertyType;
+            var sourceType = sourceProperty.PropertyType.IsGenericType &&
+                             sourceProperty.PropertyType.GetGenericTypeDefinition() == typeof(Nullable<>)
+                ? sourceProperty.PropertyType.GetGenericArguments()[0]
+                : sourceProperty.PropertyType;
 
-            if (tTargetProp != tSourceProp)
+            if (targetType != sourceType)
             {
                 if (EnableDebugging)
                 {
                     Debug.WriteLine("Reflector : " +
-                                    $"[{typeof(TSource).FullName}] Target Property named {osp.Name} exists, but PropertyType differs:\n" +
-                                    $"  - Source Type: {osp.PropertyType.FullName}\n" +
+                                    $"[{typeof(TSource).FullName}] Target Property named {sourceProperty.Name} exists, but PropertyType differs:\n" +
+                                    $"  - Source Type: {sourceProperty.PropertyType.FullName}\n" +
                                     $"  - Target Type: {targetProperty.PropertyType.FullName}");
-                    warnedProps.Add(osp.Name);
+                    warnedProps.Add(sourceProperty.Name);
                 }
 
                 continue;
             }
 
             // IsEnum keeps its default of false, which marks this as a plain map.
-            result.Add(new PropertyMap { Name = osp.Name, SourceProperty = osp, TargetProperty = targetProperty });
+            result.Add(new PropertyMap { Name = sourceProperty.Name, SourceProperty = sourceProperty, TargetProperty = targetProperty });
         }
 
         // Log Remaining DIFF only if Debugging
@@ -202,12 +202,12 @@ internal static class Mapper
     /// </summary>
     private static string? GetMapKey<TSource, TTarget>()
     {
-        var tSource = typeof(TSource).FullName;
-        var tTarget = typeof(TTarget).FullName;
+        var sourceName = typeof(TSource).FullName;
+        var targetName = typeof(TTarget).FullName;
 
-        if (string.IsNullOrEmpty(tSource) || string.IsNullOrEmpty(tTarget)) return null;
+        if (string.IsNullOrEmpty(sourceName) || string.IsNullOrEmpty(targetName)) return null;
 
-        return $"Reflector_{tSource.Replace(".", "_").Replace("+", "_")}_{tTarget.Replace(".", "_").Replace("+", "_")}";
+        return $"Reflector_{sourceName.Replace(".", "_").Replace("+", "_")}_{targetName.Replace(".", "_").Replace("+", "_")}";
     }
 
     #endregion
