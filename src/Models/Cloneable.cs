@@ -19,7 +19,7 @@ public readonly struct Cloneable<TSource> where TSource : class
         // is returned without mapping.
         var newTarget = Activator.CreateInstance<TTarget>();
 
-        return _source is null ? newTarget : Over(newTarget);
+        return Over(newTarget);
     }
 
     public TTarget Over<TTarget>(TTarget target) where TTarget : class
